@@ -84,7 +84,7 @@ namespace Evolution3
                 Population.Add(toadd);
                 // Only while fewer than two entries exist are duplicate fitness values removed,
                 // which leaves the list sorted worst first and best last.
-                Population = Population.DistinctBy(x => x.fitness).ToList();
+                Population = MoreEnumerable.DistinctBy(Population, x => x.fitness).ToList();
                 if (Properties.MinorMax == EvolutionMode.Maximize) Population = Population.OrderBy(x => x.fitness).ToList();
                 if (Properties.MinorMax == EvolutionMode.Minimize) Population = Population.OrderByDescending(x => x.fitness).ToList();
                 return;

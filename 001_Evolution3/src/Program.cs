@@ -4,6 +4,16 @@ namespace Evolution3
 {
     class Program
     {
+        static void Main()
+        {
+            var problem = new Problem();
+            var evolute = new Evolution();
+            evolute.AddProperty(problem, "x");
+            evolute.AddProperty(problem, "y");
+            evolute.OptimumReached += evolute_OptimumReached;
+            while (evolute.Continue) evolute.Fitness = problem.fit;
+        }
+
         private static void evolute_OptimumReached(Evolution Evo, EvolutionEventArgs Arg, ref bool ContinueAgressive)
         {
             Console.WriteLine(Arg.Generation + " " + Arg.Duration);

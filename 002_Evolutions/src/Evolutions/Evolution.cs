@@ -74,7 +74,7 @@ namespace Evolutions {
 			if (Population.Count < 2) {
 				Population.Add(toadd);
 				// Entries with an equal score are dropped, keeping the first one seen.
-				Population = Population.DistinctBy(x => x.fitness).ToList();
+				Population = MoreEnumerable.DistinctBy(Population, x => x.fitness).ToList();
 				if (Properties.MinorMax == EvolutionMode.Maximize) {
 					// Ordered so the best score is always last: ascending when maximizing,
 					// descending when minimizing.
