@@ -97,8 +97,8 @@ namespace Evolutions {
 				}
 
 				for (int i = 0; i < Population.Count - 1; i++) {
-					if (Population[i].fitness < toadd.fitness && Population[i + 1].fitness < toadd.fitness) {
-						Population.Insert(i, toadd);
+					if (Population[i].fitness < toadd.fitness && Population[i + 1].fitness > toadd.fitness) {
+						Population.Insert(i + 1, toadd);
 						break;
 					}
 				}
@@ -198,6 +198,7 @@ namespace Evolutions {
 
 					if (OptimumReached != null) {
 						EvolutionEventArgs args = new EvolutionEventArgs(gen, DateTime.Now - start.Value);
+						args.Fitness = Fitness;
 						OptimumReached(this, args, ref cont);
 						if (args.Hardreset) {
 							Population.Clear();
