@@ -122,7 +122,7 @@ namespace Evolutions.Tests
         }
 
         [Fact]
-        public void OptimumReached_WithHardresetAndGoingOn_FiresAgain()
+        public void OptimumReached_WithHardreset_FiresAgainOrStopsAtZero()
         {
             var target = new Target();
             var evo = Problem(target);
@@ -133,6 +133,15 @@ namespace Evolutions.Tests
 
             Assert.Equal(2, calls);
             Assert.False(evo.Continue);
+
+            var other = new Target();
+            var reset = Problem(other);
+            reset.OptimumReached += (Evolution e, EvolutionEventArgs arg, ref bool go) => arg.Hardreset = true;
+
+            Run(reset, () => other.fit);
+
+            Assert.False(reset.Continue);
+            Assert.Equal((0, 0), (other.x, other.y));
         }
 
         [Fact]
@@ -155,17 +164,20 @@ namespace Evolutions.Tests
             int calls = 0;
             evo.OptimumReached += (Evolution e, EvolutionEventArgs arg, ref bool go) => calls++;
 
+            Problem(new Target()).StopTraining();
             Run(evo, () => target.fit, 200);
             evo.StopTraining();
-            Assert.True(evo.Continue);
+            Assert.False(evo.Continue);
             Assert.Equal(evo.Fitness, target.fit);
+            var best = (target.x, target.y);
+            evo.Fitness = 0;
+            Assert.Equal(best, (target.x, target.y));
 
-            Run(evo, () => target.fit);
             evo.StartTraining();
             Assert.True(evo.Continue);
             Run(evo, () => target.fit);
 
-            Assert.Equal(2, calls);
+            Assert.Equal(1, calls);
             Assert.False(evo.Continue);
         }
 

@@ -142,7 +142,9 @@ namespace Evolution3
 
         public void StopTraining()
         {
-            genome = Population.Last().genome;
+            _continue = false;
+            if (Population.Count > 0)
+                genome = Population.Last().genome;
         }
 
         DateTime? start = null;
@@ -219,6 +221,7 @@ namespace Evolution3
                         if (OptimumReached != null)
                         {
                             EvolutionEventArgs e = new EvolutionEventArgs(gen, DateTime.Now - start.Value);
+                            e.Fitness = Fitness;
                             OptimumReached(this, e, ref _continue);
                             // A hard reset empties the population and applies an all-zero genome
                             // to every target before training restarts.
@@ -229,7 +232,7 @@ namespace Evolution3
                                 StartTraining();
                             }
                             // Assigning false here triggers StopTraining. After a hard reset the
-                            // population is empty at that point.
+                            // population is empty at that point, so the zeroed variables stay.
                             Continue = _continue;
                         }
                         // Restarting from one step begins the adaptation cycle again.

@@ -4,8 +4,8 @@ namespace Evolution3
 	static class SafeRandom
 	{
 		/// <summary>
-		/// Each thread gets its own Random, since a shared Random is not thread-safe; threads
-		/// seeded in the same tick get the same sequence.
+		/// Each thread gets its own Random, since a shared Random is not thread-safe; each is
+		/// seeded randomly, so threads started in the same tick get different sequences.
 		/// </summary>
 		[ThreadStatic]
 		static Random _random;
@@ -13,7 +13,7 @@ namespace Evolution3
 		{
 			get
 			{
-				return (_random ?? (_random = new Random(Environment.TickCount)));
+				return (_random ?? (_random = new Random()));
 			}
 
 			set { }

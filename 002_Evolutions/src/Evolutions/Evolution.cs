@@ -139,8 +139,10 @@ namespace Evolutions {
 		/// Stops the current population training session and assigns the variables to the best fitting genome
 		/// </summary>
 		public void StopTraining() {
-			// Writes the best stored genome back into the caller's variables.
-			genome = Population.Last().genome;
+			_continue = false;
+			// Writes the best stored genome, if any was scored, back into the caller's variables.
+			if (Population.Count > 0)
+				genome = Population.Last().genome;
 		}
 
 		/// <summary>

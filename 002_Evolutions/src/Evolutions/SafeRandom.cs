@@ -3,12 +3,12 @@ using System;
 namespace Evolutions {
     internal static class SafeRandom {
         /// <summary>
-        /// Each thread lazily gets its own Random, seeded from the tick count, so threads never
-        /// share one instance.
+        /// Each thread lazily gets its own Random, with its own random seed, so threads never
+        /// share one instance or one sequence.
         /// </summary>
         [ThreadStatic] static Random _random;
         static Random R {
-            get { return _random ?? (_random = new Random(Environment.TickCount)); }
+            get { return _random ?? (_random = new Random()); }
             set { }
         }
 
