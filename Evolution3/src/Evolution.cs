@@ -36,7 +36,7 @@ namespace Evolution3
                 Globalmin = -500;
                 Globalmax = 500;
                 Selfadapting = true;
-                Mutationrate = 50f;
+                Mutationrate = 50;
             }
 
             /// <summary>
@@ -215,14 +215,14 @@ namespace Evolution3
                 {
                     if (Properties.Tausteps >= 300)
                     {
-                        // This local shadows the field and defaults to false. With no handler
-                        // attached, Continue is left unchanged and Tausteps is not reset.
-                        bool _continue = false;
+                        // The handler's answer defaults to false. With no handler attached,
+                        // Continue is left unchanged and Tausteps is not reset.
+                        bool cont = false;
                         if (OptimumReached != null)
                         {
                             EvolutionEventArgs e = new EvolutionEventArgs(gen, DateTime.Now - start.Value);
                             e.Fitness = Fitness;
-                            OptimumReached(this, e, ref _continue);
+                            OptimumReached(this, e, ref cont);
                             // A hard reset empties the population and applies an all-zero genome
                             // to every target before training restarts.
                             if (e.Hardreset)
@@ -233,10 +233,10 @@ namespace Evolution3
                             }
                             // Assigning false here triggers StopTraining. After a hard reset the
                             // population is empty at that point, so the zeroed variables stay.
-                            Continue = _continue;
+                            Continue = cont;
                         }
                         // Restarting from one step begins the adaptation cycle again.
-                        if (_continue)
+                        if (cont)
                             Properties.Tausteps= 1;
                         noimprove = 0;
                         return;
@@ -324,16 +324,16 @@ namespace Evolution3
 
         void setvar(IntPtr ptr, Type typ, double val)
         {
-            object Refold = Convert.ChangeType(val, typ);
+            object v = Convert.ChangeType(val, typ);
             //this is here because C# converts subtle data irregularly between bools and ints
             if (typ == typeof(bool))
                 if (val > (Properties.Globalmax + Properties.Globalmin) / 2)
-                    Refold = true;
+                    v = true;
                 else
-                    Refold = false;
+                    v = false;
             // Passing true releases any structure previously held at the pointer before the new
             // value is written.
-            Marshal.StructureToPtr(Refold, ptr, true);
+            Marshal.StructureToPtr(v, ptr, true);
         }
 
         void setvar(int list, int index, double val)
