@@ -28,10 +28,10 @@ namespace Evolution3
 			// CutAt ranges from 0 to Count-1, so the child always keeps the partner's last gene;
 			// the partner's genome must be at least as long.
 			var CutAt = (int)SafeRandom.Between(0, genome.Count);
-			var k = genome.GetRange(0, CutAt);
-			var m = ToMarry.genome.GetRange(CutAt, genome.Count-CutAt);
-			NewGenome.AddRange(k);
-			NewGenome.AddRange(m);
+			var First = genome.GetRange(0, CutAt);
+			var Second = ToMarry.genome.GetRange(CutAt, genome.Count-CutAt);
+			NewGenome.AddRange(First);
+			NewGenome.AddRange(Second);
 			// NaN marks the child as not yet scored.
 			return new Genes(NewGenome, double.NaN);
 		}

@@ -17,8 +17,8 @@ namespace Evolutions {
         }
 
         public static double Between(double min, double max) {
-            double divider = max - min;
-            return R.NextDouble() * divider + min;
+            double diff = max - min;
+            return R.NextDouble() * diff + min;
         }
 
         public static bool Percent(double percent) {
